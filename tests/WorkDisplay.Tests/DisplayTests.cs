@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
@@ -79,6 +80,21 @@ namespace WorkDisplay.Tests {
         Ui.Until(delegate { return running.Names.Contains("小明"); }, "the live change");
         running.Close();
       } finally { server.Edit("\"小明\"", "\"小晴\""); }
+    }
+
+    [Fact]
+    public void RealtimeSignalsAfterAReconnectButNotOnTheFirstJoin() {
+      RealtimeInfo info = DisplayApi.Post<BindReply>(server.Url, new { action = "bind", code = "123456" }).Realtime;
+      string joined = "joined " + info.Topic;
+      int joins = server.Count(joined), changes = 0;
+      using (var client = new RealtimeClient(info)) {
+        client.Changed += delegate { Interlocked.Increment(ref changes); };
+        client.Start();
+        Ui.Until(delegate { return server.Count(joined) > joins; }, "the first join");
+        server.Restart();
+        Ui.Until(delegate { return server.Count(joined) > joins + 1; }, "the join after the reconnect");
+        Ui.Until(delegate { return changes == 1; }, "the signal after the reconnect");
+      }
     }
 
     [Fact]

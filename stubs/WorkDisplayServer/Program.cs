@@ -127,7 +127,7 @@ _ = Task.Run(async () =>
             List<(string Group, int Version)> changed = new List<(string, int)>();
             lock (gate)
             {
-                foreach (string groupId in data.Groups.Concat(fresh.Groups).Select(g => g.Id).Concat(data.Devices.Concat(fresh.Devices).Select(d => d.GroupId)).Distinct())
+                foreach (string groupId in data.Groups.Concat(fresh.Groups).Select(g => g.Id).Distinct())
                 {
                     if (Signature(data, groupId) == Signature(fresh, groupId)) continue;
                     versions[groupId] = versions.GetValueOrDefault(groupId) + 1;

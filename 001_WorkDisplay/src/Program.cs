@@ -258,8 +258,12 @@ namespace WorkDisplay {
       // finally so a failed request never blocks later fetches.
       if (Interlocked.Exchange(ref fetching, 1) == 1) return;
       Task.Run(delegate {
+        string token = config.Token;
         try {
-          SnapshotReply reply = DisplayApi.Post<SnapshotReply>(config.ServerUrl, new { action = "snapshot", deviceId = config.DeviceId, token = config.Token });
+          SnapshotReply reply = DisplayApi.Post<SnapshotReply>(config.ServerUrl, new { action = "snapshot", deviceId = config.DeviceId, token = token });
+          // A reply for a binding that a rebind has replaced meanwhile is dropped; finally fetches
+          // again for the new binding, whose own fetch the flag turned away.
+          if (token != config.Token) return;
           config.GroupId = reply.GroupId;
           config.GroupName = reply.GroupName;
           config.DeviceName = reply.DeviceName;
@@ -284,7 +288,7 @@ namespace WorkDisplay {
           // Only these two server messages hide the overlay; any other failure, such as a network
           // drop, leaves the last list on screen.
           if (error.Message.Contains("尚未綁定") || error.Message.Contains("已被停用")) overlay.BeginInvoke(new MethodInvoker(delegate { overlay.Hide(); }));
-        } finally { Interlocked.Exchange(ref fetching, 0); }
+        } finally { Interlocked.Exchange(ref fetching, 0); if (token != config.Token) FetchSnapshot(); }
       });
     }
     void ToggleVisible() { userHidden = !userHidden; overlay.Visible = !userHidden && overlay.ProductCount > 0; }

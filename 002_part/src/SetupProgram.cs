@@ -28,9 +28,13 @@ internal static class SetupProgram
                     {
                         proc.CloseMainWindow();
                         // Kill after 1.5 seconds because a running copy keeps the file locked and
-                        // File.Create below would fail.
+                        // File.Create below would fail. Kill returns before the process has ended,
+                        // so the wait holds the install until the file is released.
                         if (!proc.WaitForExit(1500))
+                        {
                             proc.Kill();
+                            proc.WaitForExit();
+                        }
                     }
                 }
                 catch

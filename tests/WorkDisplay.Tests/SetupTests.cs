@@ -20,7 +20,7 @@ namespace WorkDisplay.Tests {
       string home = Path.Combine(Path.GetTempPath(), "WorkDisplay.Setup." + Guid.NewGuid().ToString("N")), start = Path.Combine(home, "start");
       string installed = Path.Combine(home, ".local", "share", "WorkDisplay", "WorkDisplay.exe");
       Directory.CreateDirectory(Path.Combine(start, "Programs"));
-      var info = new ProcessStartInfo(Repo.Built("002_part", "net48", "WorkDisplaySetup.exe")) { UseShellExecute = false, WorkingDirectory = start };
+      var info = new ProcessStartInfo(Repo.Built("WorkDisplaySetup", "net48", "WorkDisplaySetup.exe")) { UseShellExecute = false, WorkingDirectory = start };
       info.EnvironmentVariables["HOME"] = home; info.EnvironmentVariables.Remove("XDG_DATA_HOME");
       using (var setup = Process.Start(info)) {
         try {

@@ -54,7 +54,7 @@ namespace WorkDisplay.Tests {
     public static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
     // The test assembly lies in bin/<Configuration>/net48, and so do the others of the same build.
     static readonly string Configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
-    public static readonly string DisplayExe = Built("001_WorkDisplay", "net48", "WorkDisplay.exe");
+    public static readonly string DisplayExe = Built("WorkDisplay", "net48", "WorkDisplay.exe");
     public static string Built(string project, string framework, string file) { return Path.Combine(Root, project, "bin", Configuration, framework, file); }
     static string FindRoot(string folder) { return File.Exists(Path.Combine(folder, "WorkDisplay.slnx")) ? folder : FindRoot(Path.GetDirectoryName(folder.TrimEnd(Path.DirectorySeparatorChar))); }
     public static int FreePort() {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -33,8 +32,8 @@ namespace WorkDisplay {
           return;
         }
         AppConfig config = AppConfig.Load();
-        // Load never returns null in the shown code, but a config missing DeviceId or Token still
-        // counts as unbound and opens the binding dialog first. Cancelling it ends the program.
+        // Load never returns null, but a config missing DeviceId or Token still counts as unbound
+        // and opens the binding dialog first. Cancelling it ends the program.
         if (config == null || !config.IsBound) {
           using (var binding = new BindingForm(config)) {
             if (binding.ShowDialog() != DialogResult.OK || binding.BoundConfig == null) return;
@@ -135,14 +134,14 @@ namespace WorkDisplay {
       request.ContentLength = payload.Length;
       using (var stream = request.GetRequestStream()) stream.Write(payload, 0, payload.Length);
       try {
-        using (var response = (System.Net.HttpWebResponse)request.GetResponse())
+        using (var response = request.GetResponse())
         using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8)) {
           return Json.Read<T>(reader.ReadToEnd());
         }
       } catch (System.Net.WebException error) {
         string message = error.Message;
         try {
-          using (var response = (System.Net.HttpWebResponse)error.Response)
+          using (var response = error.Response)
           using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8)) {
             var value = Json.Read<Dictionary<string, object>>(reader.ReadToEnd());
             if (value != null && value.ContainsKey("message")) message = Convert.ToString(value["message"]);
@@ -189,7 +188,7 @@ namespace WorkDisplay {
       try {
         // The request runs off the UI thread so the dialog stays responsive; async void means
         // exceptions must be caught here.
-        BindReply reply = await System.Threading.Tasks.Task.Run(delegate {
+        BindReply reply = await Task.Run(delegate {
           return DisplayApi.Post<BindReply>(serverBox.Text.Trim(), new { action = "bind", code = code });
         });
         BoundConfig = new AppConfig {

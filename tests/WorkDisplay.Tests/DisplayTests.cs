@@ -6,8 +6,8 @@ using System.Windows.Forms;
 using Xunit;
 
 namespace WorkDisplay.Tests {
-  // Jobs 3 to 7 against the running stand-in, through BindingForm and DisplayContext as
-  // Program.Main joins them.
+  // Bind, the list, live updates, the tray menu and refusals against the running stand-in,
+  // through BindingForm and DisplayContext as Program.Main joins them.
   public class DisplayTests : IClassFixture<StandInServer> {
     const string Topic = "realtime:public:report_display_signals:group_id=eq.";
     readonly StandInServer server;

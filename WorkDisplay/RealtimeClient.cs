@@ -23,7 +23,7 @@ namespace WorkDisplay
         public void Start()
         {
             cancel = new CancellationTokenSource();
-            Task.Run(() => this.Run(cancel.Token));
+            Task.Run(() => Run(cancel.Token));
         }
 
         private async Task Run(CancellationToken token)
@@ -188,21 +188,21 @@ namespace WorkDisplay
         {
             try
             {
-                Dictionary<string, object> m = Json.Read<Dictionary<string, object>>(text);
-                object envType;
-                if (!m.TryGetValue("event", out envType) || !string.Equals(Convert.ToString(envType), "postgres_changes", StringComparison.Ordinal))
+                Dictionary<string, object> message = Json.Read<Dictionary<string, object>>(text);
+                object eventName;
+                if (!message.TryGetValue("event", out eventName) || !string.Equals(Convert.ToString(eventName), "postgres_changes", StringComparison.Ordinal))
                 {
                     return false;
                 }
-                object pObj;
-                Dictionary<string, object> p = m.TryGetValue("payload", out pObj) ? pObj as Dictionary<string, object> : null;
-                object dObj;
-                Dictionary<string, object> d = p != null && p.TryGetValue("data", out dObj) ? dObj as Dictionary<string, object> : null;
-                object rObj;
-                Dictionary<string, object> r = d != null && d.TryGetValue("record", out rObj) ? rObj as Dictionary<string, object> : null;
-                object ownerObj;
-                return r != null && r.TryGetValue("group_id", out ownerObj)
-                    && string.Equals(Convert.ToString(ownerObj), groupId, StringComparison.OrdinalIgnoreCase);
+                object payloadValue;
+                Dictionary<string, object> payload = message.TryGetValue("payload", out payloadValue) ? payloadValue as Dictionary<string, object> : null;
+                object dataValue;
+                Dictionary<string, object> data = payload != null && payload.TryGetValue("data", out dataValue) ? dataValue as Dictionary<string, object> : null;
+                object recordValue;
+                Dictionary<string, object> record = data != null && data.TryGetValue("record", out recordValue) ? recordValue as Dictionary<string, object> : null;
+                object recordGroupId;
+                return record != null && record.TryGetValue("group_id", out recordGroupId)
+                    && string.Equals(Convert.ToString(recordGroupId), groupId, StringComparison.OrdinalIgnoreCase);
             }
             catch
             {
@@ -218,18 +218,18 @@ namespace WorkDisplay
         {
             try
             {
-                Dictionary<string, object> m = Json.Read<Dictionary<string, object>>(text);
-                object type;
+                Dictionary<string, object> message = Json.Read<Dictionary<string, object>>(text);
+                object eventName;
                 object messageTopic;
-                if (!m.TryGetValue("event", out type) || !string.Equals(Convert.ToString(type), "phx_reply", StringComparison.Ordinal)
-                    || !m.TryGetValue("topic", out messageTopic) || !string.Equals(Convert.ToString(messageTopic), topic, StringComparison.Ordinal))
+                if (!message.TryGetValue("event", out eventName) || !string.Equals(Convert.ToString(eventName), "phx_reply", StringComparison.Ordinal)
+                    || !message.TryGetValue("topic", out messageTopic) || !string.Equals(Convert.ToString(messageTopic), topic, StringComparison.Ordinal))
                 {
                     return false;
                 }
-                object pObj;
-                Dictionary<string, object> p = m.TryGetValue("payload", out pObj) ? pObj as Dictionary<string, object> : null;
-                object statusObj;
-                return p != null && p.TryGetValue("status", out statusObj) && string.Equals(Convert.ToString(statusObj), "ok", StringComparison.OrdinalIgnoreCase);
+                object payloadValue;
+                Dictionary<string, object> payload = message.TryGetValue("payload", out payloadValue) ? payloadValue as Dictionary<string, object> : null;
+                object status;
+                return payload != null && payload.TryGetValue("status", out status) && string.Equals(Convert.ToString(status), "ok", StringComparison.OrdinalIgnoreCase);
             }
             catch
             {
@@ -244,12 +244,12 @@ namespace WorkDisplay
         /// </summary>
         internal static bool RunSelfTests()
         {
-            string versionProbe = "{\"event\":\"phx_reply\",\"payload\":{\"response\":{\"postgres_changes\":[{\"id\":1}]}}}";
+            string replyWithoutStatus = "{\"event\":\"phx_reply\",\"payload\":{\"response\":{\"postgres_changes\":[{\"id\":1}]}}}";
             string heartbeat = "{\"event\":\"phx_reply\",\"payload\":{\"status\":\"ok\"},\"ref\":\"hb\"}";
             string change = "{\"event\":\"postgres_changes\",\"payload\":{\"data\":{\"record\":{\"group_id\":\"group-1\",\"version\":2}}}}";
             string otherGroup = "{\"event\":\"postgres_changes\",\"payload\":{\"data\":{\"record\":{\"group_id\":\"group-2\",\"version\":2}}}}";
             string joinReply = "{\"topic\":\"realtime:public:report_display_signals:group_id=eq.group-1\",\"event\":\"phx_reply\",\"payload\":{\"status\":\"ok\"}}";
-            return !IsSignalChangeMessage(versionProbe, "group-1")
+            return !IsSignalChangeMessage(replyWithoutStatus, "group-1")
                 && !IsSignalChangeMessage(heartbeat, "group-1")
                 && IsSignalChangeMessage(change, "group-1")
                 && !IsSignalChangeMessage(otherGroup, "group-1")
